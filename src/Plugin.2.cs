@@ -11,7 +11,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using MonoMod.RuntimeDetour;
 using RoR2;
-using RoR2.Artifacts;
 using RoR2.ExpansionManagement;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -673,8 +672,8 @@ namespace RoR2ItemSync
                             payload["transformation"] = transformKind;
                             payload["participating_players"] = new List<object> { BuildPlayerBlock(body, master, netUser) };
                             payload["participating_player_count"] = 1;
-                            Dictionary<string, object> original = BuildPickupRef(originalDef, result.originalItemStack.stackSize, false);
-                            Dictionary<string, object> transformed = BuildPickupRef(transformedDef, result.transformedItemStack.stackSize, false);
+                            object original = BuildPickupRef(originalDef, result.originalItemStack.stackSize, false);
+                            object transformed = BuildPickupRef(transformedDef, result.transformedItemStack.stackSize, false);
                             AddItemRarityFields(original, originalItem, true);
                             AddItemRarityFields(transformed, transformedItem, true);
                             payload["original_item"] = original;

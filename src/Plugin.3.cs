@@ -9,6 +9,7 @@ using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
 using Newtonsoft.Json;
+using RoR2ItemSync.Dump;
 
 namespace RoR2ItemSync
 {
@@ -451,6 +452,19 @@ namespace RoR2ItemSync
                 if (channeled != 0) { ref_["channeled"] = channeled; }
             }
             return ref_;
+        }
+
+        // Rarity name and, when asked, the tier colour of an item ref, as the modded items
+        // catalog names them. Refs that are not item dictionaries are left as they are.
+        private static void AddItemRarityFields(object itemRef, ItemIndex itemIndex, bool includeColor)
+        {
+            ItemDef def = ItemCatalog.GetItemDef(itemIndex);
+            if (!(itemRef is Dictionary<string, object> fields) || def == null) return;
+            fields["rarity"] = ItemDumper.MapTierToRarity(def.tier);
+            if (includeColor)
+            {
+                fields["rarity_color"] = ItemDumper.ColorToHex(ColorCatalog.GetColor(ItemDumper.GetTierColorIndex(def.tier)));
+            }
         }
 
         // Grant ref split into permanent / temp / channeled deltas against the counts

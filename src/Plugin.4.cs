@@ -735,11 +735,7 @@ namespace RoR2ItemSync
 
         private static void JournalStreamLoop()
         {
-            StreamWriter writer = null;
-            string openRunId = null;
-            string openPath = null;
-            string openDir = null;
-            long writtenCount = 0;
+            var state = new JournalStreamState();
 
             while (_journalStreamRunning)
             {
@@ -747,12 +743,12 @@ namespace RoR2ItemSync
                 // false even if no signal ever arrives.
                 try { _journalStreamSignal.WaitOne(1000); }
                 catch { }
-                DrainJournalQueue(ref writer, ref openRunId, ref openPath, ref openDir, ref writtenCount);
+                DrainJournalQueue(ref state);
             }
             // This final drain runs after the running flag has gone false, so items queued just
             // before shutdown are still written before the file is closed.
-            DrainJournalQueue(ref writer, ref openRunId, ref openPath, ref openDir, ref writtenCount);
-            CloseJournalFile(ref writer, openRunId, openPath, openDir);
+            DrainJournalQueue(ref state);
+            CloseJournalFile(prune: false, forget: true, ref state);
         }
 
         private static void FinishJournalStream()

@@ -47,7 +47,7 @@ namespace RoR2ItemSync
         private void BroadcastAllPlayers(List<object> players, bool journalSnapshot, bool broadcast)
         {
             Stopwatch broadcastClock = Stopwatch.StartNew();
-            Dictionary<string, object> payload = BuildInventoryPayload(players, includePoolItems: false);
+            Dictionary<string, object> payload = BuildInventoryPayload(players, forceScan: false);
             broadcastClock.Stop();
             // Main-thread broadcast cost (should stay well under 2ms).
             if (broadcastClock.Elapsed.TotalMilliseconds > 5)
@@ -543,7 +543,7 @@ namespace RoR2ItemSync
                 // With no players, the cached snapshot and its "last_capture" source are kept.
                 if (players.Count > 0)
                 {
-                    inventory = DeepCopyPayload(BuildInventoryPayload(players, includePoolItems: false));
+                    inventory = DeepCopyPayload(BuildInventoryPayload(players, forceScan: false));
                     _lastGoodSnapshot = inventory;
                     inventorySource = "live";
                 }

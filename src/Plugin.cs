@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using MonoMod.RuntimeDetour;
 using RoR2;
-using HG;
 using UnityEngine;
 
 namespace RoR2ItemSync

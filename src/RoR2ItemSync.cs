@@ -1,11 +1,7 @@
 using BepInEx;
 using RoR2;
 using RoR2.ExpansionManagement;
-using RoR2.Hologram;
-using RoR2.Items;
-using RoR2.Networking;
 using RoR2.Skills;
-using RoR2.UI;
 using RoR2ItemSync;
 using System;
 using System.Collections.Concurrent;
@@ -95,6 +91,18 @@ public partial class Plugin : BaseUnityPlugin
         public string SourceId;
         public int PickupValue;
         public float DropAtRealtime;
+    }
+
+    /// <summary>
+    /// The disk export's open journal file, owned by the journal stream thread.
+    /// </summary>
+    private struct JournalStreamState
+    {
+        public StreamWriter writer;
+        public string openRunId;
+        public string openPath;
+        public string openDir;
+        public long writtenCount;
     }
 }
 

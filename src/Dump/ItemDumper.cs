@@ -240,14 +240,14 @@ namespace RoR2ItemSync.Dump
                 record[key] = value;
         }
 
-        private static ColorCatalog.ColorIndex GetTierColorIndex(ItemTier tier)
+        internal static ColorCatalog.ColorIndex GetTierColorIndex(ItemTier tier)
         {
             ItemTierDef tierDef = ItemTierCatalog.GetItemTierDef(tier);
             // With no tier def, the default colour index is used.
             return tierDef != null ? tierDef.colorIndex : default;
         }
 
-        private static string MapTierToRarity(ItemTier tier)
+        internal static string MapTierToRarity(ItemTier tier)
         {
             switch (tier)
             {
@@ -287,7 +287,7 @@ namespace RoR2ItemSync.Dump
             return strings;
         }
 
-        private static string ColorToHex(UnityEngine.Color color)
+        internal static string ColorToHex(UnityEngine.Color color)
         {
             // The Color32 cast clamps each channel to 0..1 and scales it to 0..255. Alpha is
             // dropped, so (1, 0.5, 0) gives "#FF8000".
