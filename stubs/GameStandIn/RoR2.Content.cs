@@ -274,6 +274,8 @@ namespace RoR2
                 var body = prefab.AddComponent<CharacterBody>();
                 body.bodyIndex = (BodyIndex)BodyCatalog.Prefabs.Count;
                 body.baseNameToken = (string)b["token"];
+                body.subtitleNameToken = (string)b["subtitle"];
+                body.isSurvivor = (bool?)b["survivor"] ?? false;
                 body.baseMaxHealth = (float?)b["health"] ?? 100f;
                 body.baseDamage = (float?)b["damage"] ?? 12f;
                 body.skillFamilies = (b["skills"] ?? new JArray()).Select(f => new SkillFamily
