@@ -196,6 +196,9 @@ namespace RoR2ItemSync
                     // state is cleared even in the lobby.
                     DrainRequests();
                     SweepPendingChests();
+                    // Refreshes the state that hello and replies built off the main thread report,
+                    // so the lobby and the menu after a run are seen without any main-thread event.
+                    ComputeGameState();
 
                     // In lobby / no active run - nothing to sync
                     if (RoR2.Run.instance == null) continue;

@@ -104,13 +104,16 @@ namespace RoR2ItemSync.Tests
             {
                 while (true)
                 {
-                    var results = _lines.Where(l => !l.StartsWith("[")).ToArray();
+                    var results = _lines.Where(IsResult).ToArray();
                     if (results.Length > index) return results[index];
                     Assert.True(DateTime.UtcNow < deadline, "No result for " + command);
                     Monitor.Wait(_lines, 200);
                 }
             }
         }
+
+        // The library's own log lines can reach the console too; a result is ok, an error or an id.
+        private static bool IsResult(string line) => line == "ok" || line.StartsWith("error: ") || int.TryParse(line, out _);
 
         public int Quit(int seconds = 20)
         {
