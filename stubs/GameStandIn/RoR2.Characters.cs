@@ -113,7 +113,8 @@ namespace RoR2
             SceneCatalog.current = scene;
             var stage = SpawnStageObject("Stage").AddComponent<Stage>();
             stage.sceneDef = scene;
-            if (scene.sceneType == SceneType.Stage) SpawnStageObject("Teleporter1(Clone)").AddComponent<TeleporterInteraction>();
+            stage.gameObject.SetActive(true);
+            if (scene.sceneType == SceneType.Stage) SpawnStageObject("Teleporter1(Clone)").AddComponent<TeleporterInteraction>().gameObject.SetActive(true);
             Stage.BeginServer(stage);
             // Every player, the dead too, gets a new body on each stage.
             foreach (var pcmc in PlayerCharacterMasterController.instances) pcmc.master.Respawn();
@@ -125,10 +126,14 @@ namespace RoR2
             _stageObjects.Clear();
         }
 
-        /// <summary>A new object that belongs to the current stage and goes with it.</summary>
+        /// <summary>
+        /// A new object that belongs to the current stage and goes with it. It starts inactive, as an
+        /// instantiated prefab is until its components are in place; SetActive(true) wakes them.
+        /// </summary>
         public GameObject SpawnStageObject(string name)
         {
             var go = new GameObject(name);
+            go.SetActive(false);
             _stageObjects.Add(go);
             return go;
         }
@@ -276,6 +281,7 @@ namespace RoR2
             go.AddComponent<Inventory>();
             var master = go.AddComponent<CharacterMaster>();
             master.bodyPrefab = masterPrefab.GetComponent<CharacterMaster>().bodyPrefab;
+            go.SetActive(true);
             return master;
         }
 
@@ -408,6 +414,7 @@ namespace RoR2
             skills.secondary = slots.ElementAtOrDefault(1);
             skills.utility = slots.ElementAtOrDefault(2);
             skills.special = slots.ElementAtOrDefault(3);
+            go.SetActive(true);
             return body;
         }
     }

@@ -270,7 +270,8 @@ namespace RoR2
             var skills = root["skills"].ToDictionary(s => (string)s["name"], s => new SkillDef { skillName = (string)s["name"], skillNameToken = (string)s["token"] });
             foreach (var b in root["bodies"])
             {
-                var prefab = new GameObject((string)b["name"]) { isPrefab = true };
+                var prefab = new GameObject((string)b["name"]);
+                prefab.SetActive(false);
                 var body = prefab.AddComponent<CharacterBody>();
                 body.bodyIndex = (BodyIndex)BodyCatalog.Prefabs.Count;
                 body.baseNameToken = (string)b["token"];
@@ -286,7 +287,8 @@ namespace RoR2
             }
             foreach (var m in root["masters"])
             {
-                var prefab = new GameObject((string)m["name"]) { isPrefab = true };
+                var prefab = new GameObject((string)m["name"]);
+                prefab.SetActive(false);
                 prefab.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab((string)m["body"]);
                 MasterCatalog.Prefabs.Add(prefab);
             }

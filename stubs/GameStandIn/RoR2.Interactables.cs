@@ -144,12 +144,15 @@ namespace RoR2
         public PickupIndex pickupIndex = PickupIndex.none;
         private bool consumed;
 
+        private void Awake() => InstanceTracker.Add(this);
         private void Start() => HookTable.Call(typeof(GenericPickupController), nameof(Start), a => null, this);
+        private void OnDestroy() => InstanceTracker.Remove(this);
 
         internal static GenericPickupController Spawn(PickupIndex pickupIndex)
         {
             var pickup = Run.instance.SpawnStageObject("GenericPickup(Clone)").AddComponent<GenericPickupController>();
             pickup.pickupIndex = pickupIndex;
+            pickup.gameObject.SetActive(true);
             return pickup;
         }
 
@@ -325,7 +328,7 @@ namespace RoR2
                 PickupDropletController.CreatePickupDroplet(drop, Vector3.zero, Vector3.zero);
             }
             self.failNextRoll = false;
-            self.Used(self.successfulPurchaseCount);
+            self.Used(self.purchaseCount);
             return null;
         }, this, activator);
     }
@@ -564,6 +567,12 @@ namespace RoR2
 
         private static GameObject Object(string prefab) => Run.instance.SpawnStageObject(prefab + "(Clone)");
 
+        private static GameObject Active(GameObject go)
+        {
+            go.SetActive(true);
+            return go;
+        }
+
         /// <summary>A chest of one of the game's kinds (Chest1, Chest2, GoldChest, LunarChest, EquipmentBarrel, VoidChest, ...).</summary>
         public static GameObject Chest(string prefab, PickupIndex item)
         {
@@ -579,7 +588,7 @@ namespace RoR2
             var chest = go.AddComponent<ChestBehavior>();
             chest.dropTable = table;
             chest.currentPickup = new UniquePickup(item.isValid ? item : table.Roll(Run.instance.rng));
-            return go;
+            return Active(go);
         }
 
         private static ShopTerminalBehavior Terminal(string prefab, PickupIndex item, bool hidden, int cost, CostTypeIndex costType)
@@ -588,6 +597,7 @@ namespace RoR2
             Purchasable(go, cost, costType, "SHOP_TERMINAL_NAME");
             var terminal = go.AddComponent<ShopTerminalBehavior>();
             terminal.SetPickup(item, hidden);
+            Active(go);
             return terminal;
         }
 
@@ -598,7 +608,7 @@ namespace RoR2
         {
             var controller = Object("TripleShop").AddComponent<MultiShopController>();
             foreach (var (item, hidden) in items) controller.AddTerminal(Terminal("MultiShopTerminal", item, hidden, 25, CostTypeIndex.Money));
-            return controller.gameObject;
+            return Active(controller.gameObject);
         }
 
         public static GameObject Printer(PickupIndex item)
@@ -615,7 +625,7 @@ namespace RoR2
             var go = Object(masterPrefab.name.Replace("Master", "Broken"));
             Purchasable(go, 40, CostTypeIndex.Money, masterPrefab.name.ToUpperInvariant() + "_INTERACTABLE_NAME");
             go.AddComponent<SummonMasterBehavior>().masterPrefab = masterPrefab;
-            return go;
+            return Active(go);
         }
 
         public static GameObject Scrapper()
@@ -623,7 +633,7 @@ namespace RoR2
             var go = Object("Scrapper");
             go.AddComponent<ScrapperController>();
             go.AddComponent<PickupPickerController>();
-            return go;
+            return Active(go);
         }
 
         /// <summary>A shrine of one kind: chance, combat, blood, order, woods, mountain, cleanse, compulsion, descent, malice, endowment.</summary>
@@ -645,7 +655,7 @@ namespace RoR2
                 case "endowment": go = Object("ShrineDread"); Purchasable(go, 0, CostTypeIndex.None, "SHRINE_DREAD_NAME"); go.AddComponent<ShrineDreadBehavior>(); break;
                 default: throw new ArgumentException("Unknown shrine kind: " + kind);
             }
-            return go;
+            return Active(go);
         }
 
         public static GameObject NewtAltar()
@@ -653,7 +663,7 @@ namespace RoR2
             var go = Object("NewtStatue");
             Purchasable(go, 1, CostTypeIndex.LunarCoin, "NEWT_STATUE_NAME");
             go.AddComponent<PortalStatueBehavior>().portalType = PortalStatueBehavior.PortalType.Shop;
-            return go;
+            return Active(go);
         }
 
         public static GameObject VoidCradle() => Chest("VoidChest", PickupIndex.none);
@@ -665,7 +675,7 @@ namespace RoR2
             var picker = go.AddComponent<PickupPickerController>();
             picker.options = PickupCatalog.Defs.Where(d => d.itemIndex != ItemIndex.None && d.itemTier == tier)
                 .Select(d => new PickupPickerController.Option { pickup = new UniquePickup(d.pickupIndex), available = true }).ToArray();
-            return go;
+            return Active(go);
         }
 
         public static GameObject Pickup(PickupIndex item) => GenericPickupController.Spawn(item).gameObject;
@@ -673,8 +683,9 @@ namespace RoR2
         /// <summary>A boss group holding one monster of this body, elite or not.</summary>
         public static GameObject Boss(GameObject bodyPrefab, bool elite)
         {
-            var group = Object("BossGroup").AddComponent<BossGroup>();
-            var masterPrefab = new GameObject(bodyPrefab.name.Replace("Body", "Master")) { isPrefab = true };
+            var group = Active(Object("BossGroup")).AddComponent<BossGroup>();
+            var masterPrefab = new GameObject(bodyPrefab.name.Replace("Body", "Master"));
+            masterPrefab.SetActive(false);
             masterPrefab.AddComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
             var master = CharacterMaster.Spawn(masterPrefab);
             var body = master.Respawn();

@@ -63,15 +63,27 @@ namespace UnityEngine
 
         public GameObject(string name) { this.name = name; }
 
-        /// <summary>A prefab is an asset: its components get no Awake, Start or instance tracking.</summary>
-        public bool isPrefab { get; set; }
+        /// <summary>
+        /// An inactive object's components wait for their Awake until it is first activated, as an
+        /// instantiated prefab's do; a prefab asset itself stays inactive.
+        /// </summary>
+        public bool activeSelf { get; private set; } = true;
+
+        public void SetActive(bool value)
+        {
+            var waking = value && !activeSelf;
+            activeSelf = value;
+            if (waking)
+                foreach (var c in components.ToArray())
+                    if (c is MonoBehaviour b && !b.awake && !b.destroyed) Engine.Added(b);
+        }
 
         public T AddComponent<T>() where T : Component, new()
         {
             var c = new T();
             c.gameObject = this;
             components.Add(c);
-            if (!isPrefab && c is MonoBehaviour b) Engine.Added(b);
+            if (activeSelf && c is MonoBehaviour b) Engine.Added(b);
             return c;
         }
 
@@ -108,7 +120,7 @@ namespace UnityEngine
 
         internal void NotifyDestroy()
         {
-            if (this is MonoBehaviour b && !(gameObject?.isPrefab ?? true)) Engine.Message(b, "OnDestroy");
+            if (this is MonoBehaviour b && b.awake) Engine.Message(b, "OnDestroy");
         }
     }
 
@@ -116,6 +128,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        internal bool awake;
+
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
     }
 
@@ -147,6 +161,7 @@ namespace UnityEngine
 
         internal static void Added(MonoBehaviour b)
         {
+            b.awake = true;
             Message(b, "Awake");
             PendingStart.Add(b);
         }

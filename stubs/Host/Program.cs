@@ -136,7 +136,10 @@ internal static class Commands
                 return moved ? "ok" : "error: nothing to transform";
             case "spawn":
                 CurrentRun();
-                return Spawn(Arg(t, 1), t.Skip(2).ToArray()).GetInstanceID().ToString();
+                var spawned = Spawn(Arg(t, 1), t.Skip(2).ToArray());
+                // A multishop is used through its terminals, so their ids are what it prints.
+                var shop = spawned.GetComponent<MultiShopController>();
+                return shop != null ? string.Join(" ", shop.terminalGameObjectsList.Select(g => g.GetInstanceID())) : spawned.GetInstanceID().ToString();
             case "use":
                 var go = Find(ints[0]);
                 var purchase = go.GetComponent<PurchaseInteraction>() ?? throw new ArgumentException("nothing to use");
@@ -144,8 +147,11 @@ internal static class Commands
                 purchase.OnInteractionBegin(Body(P(1)).GetComponent<Interactor>());
                 return "ok";
             case "pickup":
-                var pickup = Find(ints[0]).GetComponent<GenericPickupController>() ?? throw new ArgumentException("not a pickup");
-                pickup.AttemptGrant(Body(P(1)));
+                // By id, or the newest pickup of that item on the ground.
+                var pickup = IsInt(Arg(t, 1)) ? Find(ints[0]).GetComponent<GenericPickupController>()
+                    : InstanceTracker.GetInstancesList<GenericPickupController>().LastOrDefault(p => PickupCatalog.GetPickupDef(p.pickupIndex)?.internalName == t[1]);
+                if (pickup == null) throw new ArgumentException("no such pickup");
+                pickup.AttemptGrant(Body(P(IsInt(t[1]) ? 1 : 0)));
                 return "ok";
             case "scrap":
                 var scrapper = Find(ints[0]).GetComponent<ScrapperController>() ?? throw new ArgumentException("not a scrapper");

@@ -113,7 +113,7 @@ namespace RoR2ItemSync.Tests
         }
 
         // The library's own log lines can reach the console too; a result is ok, an error or an id.
-        private static bool IsResult(string line) => line == "ok" || line.StartsWith("error: ") || int.TryParse(line, out _);
+        private static bool IsResult(string line) => line == "ok" || line.StartsWith("error: ") || line.Length > 0 && line.All(c => char.IsDigit(c) || c == ' ');
 
         public int Quit(int seconds = 20)
         {
@@ -127,7 +127,10 @@ namespace RoR2ItemSync.Tests
         {
             var ws = new ClientWebSocket();
             await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/"), CancellationToken.None);
-            return new Client(ws);
+            var client = new Client(ws);
+            // The session is open once hello arrives; broadcasts before that are not for it.
+            await client.Next();
+            return client;
         }
 
         public void Dispose()
@@ -184,6 +187,9 @@ namespace RoR2ItemSync.Tests
                 if ((string)m["type"] == type && (match == null || match(m))) { _seen.Remove(m); return m; }
             }
         }
+
+        /// <summary>The messages of this type received so far and not yet expected.</summary>
+        public JObject[] Seen(string type) => _seen.Where(m => (string)m["type"] == type).ToArray();
 
         public void Dispose() => Socket.Dispose();
     }
