@@ -115,11 +115,27 @@ namespace RoR2ItemSync.Tests
         // The library's own log lines can reach the console too; a result is ok, an error or an id.
         private static bool IsResult(string line) => line == "ok" || line.StartsWith("error: ") || line.Length > 0 && line.All(c => char.IsDigit(c) || c == ' ');
 
+        /// <summary>Types a line without waiting for its result.</summary>
+        public void Send(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>Ends the game as a crash does: nothing of the plugin runs.</summary>
+        public void Kill()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+
         public int Quit(int seconds = 20)
         {
             _process.StandardInput.WriteLine("quit");
             _process.StandardInput.Flush();
             Assert.True(_process.WaitForExit(seconds * 1000), "Host did not exit");
+            // Without a timeout it also waits for the last of the output.
+            _process.WaitForExit();
             return _process.ExitCode;
         }
 

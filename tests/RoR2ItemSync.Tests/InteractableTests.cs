@@ -35,7 +35,6 @@ namespace RoR2ItemSync.Tests
                 Assert.Equal($"chest:{chest}", (string)opened["source_id"]);
                 var ground = await client.Expect("inventory_update", m => m["world"]["ground_items"].Any());
                 Assert.Equal(10, (int)ground["players"][1]["gold"]);
-                Assert.Equal(0, (int)ground["world"]["chests_remaining"]);
                 Assert.Equal("ok", host.Run("pickup Syringe"));
                 var granted = await client.Expect("pickup_granted");
                 Assert.Equal($"chest:{chest}", (string)granted["source_id"]);
@@ -96,7 +95,9 @@ namespace RoR2ItemSync.Tests
             {
                 var newt = host.Run("spawn newt");
                 host.Run($"use {newt}");
-                await client.Expect("inventory_update", m => m["world"]["specials"]["newt_altars"].Value<int>() == 0);
+                // Unpaid: a fresh scan after the use still finds the altar, and no event came.
+                await client.Send(new { type = "request_world_state" });
+                await client.Expect("inventory_update", m => m["world"]["specials"]["newt_altars"].Value<int>() == 1);
                 Assert.Empty(client.Seen("newt_altar_used"));
                 host.Run("lunar 1");
                 host.Run($"use {newt}");

@@ -90,7 +90,7 @@ namespace RoR2ItemSync.Tests
             Assert.Equal("give_item", (string)given["source"]);
             Assert.Equal("major", (string)given["severity"]);
             Assert.Equal("legendary_pickup", (string)given["highlight_reason"]);
-            var update = await client.Expect("inventory_update", m => m["world"]["ground_items"].Count() == 0);
+            var update = await client.Expect("inventory_update", m => m["world"]["ground_items"].Count() == 0 && m["players"][0]["items"].Count() == 2);
             Assert.Equal(new[] { "Hoof", "Clover" }, Player(update, "Alice")["items"].Select(i => (string)i["id"]));
         }
 
