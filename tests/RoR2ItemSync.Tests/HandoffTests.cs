@@ -13,6 +13,12 @@ namespace RoR2ItemSync.Tests
     {
         private static JObject[] Lines(string file) => File.ReadAllLines(file).Select(JObject.Parse).ToArray();
 
+        private static JObject Receipt(JObject end) => new JObject
+        {
+            ["type"] = "ack_run_archive", ["run_id"] = end["run_id"], ["revision"] = end["revision"],
+            ["transfer_id"] = end["transfer_id"], ["entry_count"] = end["entry_count"], ["chunk_count"] = end["chunk_count"]
+        };
+
         [Fact]
         public async Task EachRunIsJournaledToItsOwnFileAndOldFilesArePruned()
         {
@@ -48,7 +54,9 @@ namespace RoR2ItemSync.Tests
             Assert.Equal(2, entries.Where(e => (string)e["type"] == "inventory_update" && (string)e["severity"] == "snapshot")
                 .Select(e => (int)e["stage"]["number"]).Distinct().Count());
             Assert.Contains(entries, e => (string)e["type"] == "run_summary" && (string)e["severity"] == "snapshot");
-            Assert.Equal("run_ended", (string)entries.Last(e => (string)e["type"] != "run_summary")["type"]);
+            var ended = entries.Last(e => (string)e["type"] != "run_summary");
+            Assert.Equal("run_ended", (string)ended["type"]);
+            Assert.Equal("quit", (string)ended["outcome"]);
 
             await Task.Delay(1100);
             host.Run("run");
@@ -93,12 +101,8 @@ namespace RoR2ItemSync.Tests
             Assert.Equal((long)start["entry_count"], (long)end["entry_count"]);
             Assert.True(File.Exists(Path.Combine(host.PluginDir, "RunArchives", (string)end["run_id"] + ".json")));
 
-            var receipt = new JObject
-            {
-                ["type"] = "ack_run_archive", ["run_id"] = end["run_id"], ["revision"] = end["revision"],
-                ["transfer_id"] = end["transfer_id"], ["entry_count"] = end["entry_count"], ["chunk_count"] = end["chunk_count"]
-            };
-            var wrong = (JObject)receipt.DeepClone();
+            var receipt = Receipt(end);
+            var wrong = Receipt(end);
             wrong["chunk_count"] = 7;
             await client.Send(wrong.ToString());
             Assert.Equal("invalid_archive_ack", (string)(await client.Expect("error"))["error"]);
@@ -157,13 +161,10 @@ namespace RoR2ItemSync.Tests
             var clock = Stopwatch.StartNew();
             host.Send("quit");
             var end = await client.Expect("run_archive_end", m => true);
-            await client.Send(new JObject
-            {
-                ["type"] = "ack_run_archive", ["run_id"] = end["run_id"], ["revision"] = end["revision"],
-                ["transfer_id"] = end["transfer_id"], ["entry_count"] = end["entry_count"], ["chunk_count"] = end["chunk_count"]
-            }.ToString());
+            await client.Send(Receipt(end).ToString());
             host.WaitFor(l => l.Contains("[Archive] Final capture saved; connected companions acknowledged or disconnected."));
             Assert.True(clock.ElapsedMilliseconds < 4000);
+            Assert.Contains(host.Lines, l => l.Contains("[Journal] Game quitting mid-run; journaled final run_summary"));
         }
 
         [Fact]
