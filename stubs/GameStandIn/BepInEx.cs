@@ -28,8 +28,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public static class Paths
@@ -86,7 +84,7 @@ namespace BepInEx.Bootstrap
                 {
                     var meta = type.GetCustomAttribute<BepInPlugin>();
                     if (meta == null) continue;
-                    var info = new PluginInfo { Metadata = meta, Location = dll };
+                    var info = new PluginInfo { Metadata = meta };
                     PluginInfos[meta.GUID] = info;
                     found.Add((type, info));
                 }
@@ -99,8 +97,7 @@ namespace BepInEx.Bootstrap
                 {
                     var go = new GameObject(info.Metadata.Name);
                     var add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type);
-                    info.Instance = (BaseUnityPlugin)add.Invoke(go, null);
-                    Plugins.Add(info.Instance);
+                    Plugins.Add((BaseUnityPlugin)add.Invoke(go, null));
                 }
                 catch (Exception e) { log.LogError($"Error loading [{info.Metadata.Name}]: {e.InnerException ?? e}"); }
             }

@@ -171,14 +171,9 @@ namespace RoR2
     public class Stage : MonoBehaviour
     {
         public static event Action<Stage> onServerStageBegin;
-        public static Stage instance { get; private set; }
         public SceneDef sceneDef;
 
-        internal static void BeginServer(Stage stage)
-        {
-            instance = stage;
-            onServerStageBegin?.Invoke(stage);
-        }
+        internal static void BeginServer(Stage stage) => onServerStageBegin?.Invoke(stage);
     }
 
     public class RunReport

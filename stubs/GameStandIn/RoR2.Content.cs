@@ -52,7 +52,6 @@ namespace RoR2
 
     public class ItemTierDef : UnityEngine.Object
     {
-        public ItemTier tier;
         public ColorCatalog.ColorIndex colorIndex;
     }
 
@@ -76,7 +75,6 @@ namespace RoR2
 
     public class ArtifactDef : UnityEngine.Object
     {
-        public ArtifactIndex artifactIndex;
         public string cachedName, nameToken;
     }
 
@@ -213,7 +211,7 @@ namespace RoR2
                 var tier = (ItemTier)(int)t["index"];
                 ItemTierCatalog.Defs[tier] = new ItemTierDef
                 {
-                    name = (string)t["name"], tier = tier, colorIndex = ParseEnum<ColorCatalog.ColorIndex>(t["color"])
+                    name = (string)t["name"], colorIndex = ParseEnum<ColorCatalog.ColorIndex>(t["color"])
                 };
             }
             var expansions = root["expansions"].ToDictionary(e => (string)e["name"], e => new ExpansionDef { name = (string)e["name"], nameToken = (string)e["token"] });
@@ -300,7 +298,7 @@ namespace RoR2
             foreach (var a in root["artifacts"])
                 ArtifactCatalog.Defs.Add(new ArtifactDef
                 {
-                    name = (string)a["name"], cachedName = (string)a["name"], artifactIndex = (ArtifactIndex)ArtifactCatalog.Defs.Count,
+                    name = (string)a["name"], cachedName = (string)a["name"],
                     nameToken = "ARTIFACT_" + ((string)a["name"]).ToUpperInvariant() + "_NAME"
                 });
             foreach (var e in root["endings"])

@@ -185,7 +185,6 @@ namespace RoR2
         public struct Option
         {
             public UniquePickup pickup;
-            public bool available;
         }
 
         public Option[] options = Array.Empty<Option>();
@@ -286,12 +285,8 @@ namespace RoR2
         public enum PortalType { Shop, Goldshores, MS }
         public PortalType portalType;
 
-        /// <summary>Each altar lights once; the teleporter will also open a portal to the bazaar.</summary>
-        void IPurchasable.OnPurchased(Interactor activator, PurchaseInteraction purchase)
-        {
-            purchase.available = false;
-            if (portalType == PortalType.Shop && TeleporterInteraction.instance != null) TeleporterInteraction.instance.shouldAttemptToSpawnShopPortal = true;
-        }
+        /// <summary>Each altar lights once.</summary>
+        void IPurchasable.OnPurchased(Interactor activator, PurchaseInteraction purchase) => purchase.available = false;
     }
 
     /// <summary>Shrines: each purchase adds a stack; a used-up shrine is no longer available.</summary>
@@ -370,17 +365,9 @@ namespace RoR2
         private int purchaseCount;
         public override void OnPurchased(Interactor activator, PurchaseInteraction purchase) => AddShrineStack(activator);
 
-        /// <summary>Each tier's items all become the first item of that tier the buyer picked up.</summary>
         public void AddShrineStack(Interactor interactor) => HookTable.Call(typeof(ShrineRestackBehavior), nameof(AddShrineStack), a =>
         {
             var self = (ShrineRestackBehavior)a[0];
-            var inventory = ((Interactor)a[1]).GetComponent<CharacterBody>().inventory;
-            foreach (var tier in inventory.itemAcquisitionOrder.GroupBy(i => ItemCatalog.GetItemDef(i).tier).ToArray())
-            {
-                var keep = tier.First();
-                foreach (var other in tier.Skip(1).ToArray())
-                    new Inventory.ItemTransformation { originalItemIndex = other, newItemIndex = keep, maxToTransform = int.MaxValue }.TryTransform(inventory, out _);
-            }
             self.Used(++self.purchaseCount);
             return null;
         }, this, interactor);
@@ -406,11 +393,9 @@ namespace RoR2
         private int purchaseCount;
         public override void OnPurchased(Interactor activator, PurchaseInteraction purchase) => AddShrineStack(activator);
 
-        /// <summary>One more boss for the teleporter event.</summary>
         public void AddShrineStack(Interactor interactor) => HookTable.Call(typeof(ShrineBossBehavior), nameof(AddShrineStack), a =>
         {
             var self = (ShrineBossBehavior)a[0];
-            if (TeleporterInteraction.instance != null) TeleporterInteraction.instance.shrineBonusStacks++;
             self.Used(++self.purchaseCount);
             return null;
         }, this, interactor);
@@ -481,8 +466,6 @@ namespace RoR2
         public ActivationState activationState { get; private set; }
         public float chargeFraction { get; private set; }
         public bool isCharged => activationState >= ActivationState.Charged;
-        public int shrineBonusStacks;
-        public bool shouldAttemptToSpawnShopPortal;
 
         private void Awake() => instance = this;
         private void OnDestroy() { if (instance == this) instance = null; }
@@ -540,15 +523,10 @@ namespace RoR2
             OnDefeatedServer();
         }
 
-        /// <summary>A defeated group drops one boss item for each player.</summary>
+        /// <summary>A defeated group leaves the HUD.</summary>
         public void OnDefeatedServer() => HookTable.Call(typeof(BossGroup), nameof(OnDefeatedServer), a =>
         {
-            var table = new PickupDropTable { tier = ItemTier.Boss };
-            foreach (var _ in PlayerCharacterMasterController.instances)
-            {
-                var drop = table.Roll(Run.instance.rng);
-                if (drop.isValid) PickupDropletController.CreatePickupDroplet(drop, Vector3.zero, Vector3.zero);
-            }
+            ((BossGroup)a[0]).shouldDisplayHealthBarOnHud = false;
             return null;
         }, this);
     }
@@ -674,7 +652,7 @@ namespace RoR2
             var go = Object("CommandCube");
             var picker = go.AddComponent<PickupPickerController>();
             picker.options = PickupCatalog.Defs.Where(d => d.itemIndex != ItemIndex.None && d.itemTier == tier)
-                .Select(d => new PickupPickerController.Option { pickup = new UniquePickup(d.pickupIndex), available = true }).ToArray();
+                .Select(d => new PickupPickerController.Option { pickup = new UniquePickup(d.pickupIndex) }).ToArray();
             return Active(go);
         }
 

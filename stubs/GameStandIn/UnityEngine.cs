@@ -54,7 +54,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
-        public override string ToString() => name;
     }
 
     public class GameObject : Object
