@@ -133,9 +133,9 @@ namespace RoR2ItemSync.Tests
             // A seventh run that the game never closes: only its rolling checkpoint is saved.
             host(first, "run");
             host(first, "give Hoof");
-            first.WaitFor(l => l.Contains("[Diag]"), 10);
-            first.Kill();
             var archives = Path.Combine(first.PluginDir, "RunArchives");
+            for (var i = 0; i < 100 && Directory.GetFiles(archives, "*.json").Length < 6; i++) await Task.Delay(100);
+            first.Kill();
             Assert.Equal(6, Directory.GetFiles(archives, "*.json").Length);
 
             using var second = new GameHost(gameDir: first.GameDir);
