@@ -29,6 +29,14 @@ namespace RoR2ItemSync.Tests
             Assert.Equal(2, (int)started["player_count"]);
             Assert.Equal(32, ((string)started["run_id"]).Length);
             Assert.Equal("golemplains", (string)(await client.Expect("stage_changed"))["stage"]["scene_name"]);
+
+            // A client joining mid-run gets the last inventory frame right after hello.
+            await client.Expect("inventory_update");
+            using var late = await host.Connect();
+            Assert.Equal("in_run", (string)(await late.Expect("hello"))["state"]);
+            var replay = await late.Next();
+            Assert.Equal("inventory_update", (string)replay["type"]);
+            Assert.Equal((string)started["run_id"], (string)replay["run_id"]);
         }
 
         [Fact]
