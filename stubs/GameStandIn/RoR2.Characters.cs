@@ -419,7 +419,6 @@ namespace RoR2
         private const float TempItemLifetime = 60f;
         private readonly Dictionary<ItemIndex, int> _permanent = new Dictionary<ItemIndex, int>();
         private readonly Dictionary<ItemIndex, int> _temp = new Dictionary<ItemIndex, int>();
-        private readonly Dictionary<ItemIndex, int> _channeled = new Dictionary<ItemIndex, int>();
         private readonly Dictionary<ItemIndex, float> _tempGivenAt = new Dictionary<ItemIndex, float>();
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
 
@@ -430,7 +429,8 @@ namespace RoR2
         private static int Count(Dictionary<ItemIndex, int> counts, ItemIndex i) => counts.TryGetValue(i, out var n) ? n : 0;
         public int GetItemCountPermanent(ItemIndex i) => Count(_permanent, i);
         public int GetItemCountTemp(ItemIndex i) => Count(_temp, i);
-        public int GetItemCountChanneled(ItemIndex i) => Count(_channeled, i);
+        // No action of the stand-in game channels items.
+        public int GetItemCountChanneled(ItemIndex i) => 0;
         public int GetItemCountEffective(ItemIndex i) => GetItemCountPermanent(i) + GetItemCountTemp(i) + GetItemCountChanneled(i);
         public int GetItemCount(ItemIndex i) => GetItemCountEffective(i);
         public int GetTotalTempItemCount() => _temp.Values.Sum();
