@@ -1162,6 +1162,7 @@ namespace RoR2ItemSync
             On.RoR2.ShrineChanceBehavior.AddShrineStack += delegate(On.RoR2.ShrineChanceBehavior.orig_AddShrineStack orig, ShrineChanceBehavior self, Interactor interactor)
             {
                 int prevCount = ReadIntField(_shrineChanceSuccessCountField, self);
+                int cost = ReadShrineCost(self);
                 string shrineSourceId = null;
                 try
                 {
@@ -1201,12 +1202,13 @@ namespace RoR2ItemSync
                     // The doll-win flag also counts as a success, even when the success count did
                     // not rise.
                     string result = newCount > prevCount ? "success" : (dollWin ? "success" : "fail");
-                    EmitShrineUsed(self.GetComponent<PurchaseInteraction>(), interactor, "chance", result, shrineSourceId, rolled, null);
+                    EmitShrineUsed(cost, interactor, "chance", result, shrineSourceId, rolled, null);
                 });
             };
             On.RoR2.ShrineCombatBehavior.AddShrineStack += delegate(On.RoR2.ShrineCombatBehavior.orig_AddShrineStack orig, ShrineCombatBehavior self, Interactor interactor)
             {
                 int prevCount = ReadIntField(_shrineCombatPurchaseCountField, self);
+                int cost = ReadShrineCost(self);
                 orig(self, interactor);
                 WrapHook("shrine_used:combat", delegate()
                 {
@@ -1214,12 +1216,13 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    EmitShrineUsed(self.GetComponent<PurchaseInteraction>(), interactor, "combat", "success", null, null, null);
+                    EmitShrineUsed(cost, interactor, "combat", "success", null, null, null);
                 });
             };
             On.RoR2.ShrineBloodBehavior.AddShrineStack += delegate(On.RoR2.ShrineBloodBehavior.orig_AddShrineStack orig, ShrineBloodBehavior self, Interactor interactor)
             {
                 int prevCount = ReadIntField(_shrineBloodPurchaseCountField, self);
+                int cost = ReadShrineCost(self);
                 uint prevMoney = 0;
                 bool haveMoney = false;
                 try
@@ -1256,12 +1259,13 @@ namespace RoR2ItemSync
                     catch
                     {
                     }
-                    EmitShrineUsed(self.GetComponent<PurchaseInteraction>(), interactor, "blood", "success", null, null, goldPaid);
+                    EmitShrineUsed(cost, interactor, "blood", "success", null, null, goldPaid);
                 });
             };
             On.RoR2.ShrineRestackBehavior.AddShrineStack += delegate(On.RoR2.ShrineRestackBehavior.orig_AddShrineStack orig, ShrineRestackBehavior self, Interactor interactor)
             {
                 int prevCount = ReadIntField(_shrineRestackPurchaseCountField, self);
+                int cost = ReadShrineCost(self);
                 orig(self, interactor);
                 WrapHook("shrine_used:order", delegate()
                 {
@@ -1269,12 +1273,13 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    EmitShrineUsed(self.GetComponent<PurchaseInteraction>(), interactor, "order", "success", null, null, null);
+                    EmitShrineUsed(cost, interactor, "order", "success", null, null, null);
                 });
             };
             On.RoR2.ShrineHealingBehavior.AddShrineStack += delegate(On.RoR2.ShrineHealingBehavior.orig_AddShrineStack orig, ShrineHealingBehavior self, Interactor interactor)
             {
                 int prevCount = ReadIntField(_shrineHealingPurchaseCountField, self);
+                int cost = ReadShrineCost(self);
                 orig(self, interactor);
                 WrapHook("shrine_used:woods", delegate()
                 {
@@ -1282,7 +1287,7 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    EmitShrineUsed(self.GetComponent<PurchaseInteraction>(), interactor, "woods", "success", null, null, null);
+                    EmitShrineUsed(cost, interactor, "woods", "success", null, null, null);
                 });
             };
             On.RoR2.BossGroup.OnDefeatedServer += delegate(On.RoR2.BossGroup.orig_OnDefeatedServer orig, BossGroup self)

@@ -101,8 +101,11 @@ namespace RoR2ItemSync
                         else if (_lastGoodSnapshot != null)
                         {
                             // With no live state and no cached snapshot, nothing is journaled
-                            // here.
-                            AppendToJournal(ReissuePayload(_lastGoodSnapshot));
+                            // here. The cached state is tagged too, since the hand-off capture
+                            // caches it untagged.
+                            var reissued = ReissuePayload(_lastGoodSnapshot);
+                            reissued["severity"] = "snapshot";
+                            AppendToJournal(reissued);
                         }
                     }
                     catch (Exception ex) { Log.LogWarning("[Journal] final snapshot failed: " + ex.Message); }

@@ -270,12 +270,12 @@ namespace RoR2ItemSync
             // The count is captured before the original runs. An event is emitted only if the
             // original changed it, meaning a purchase went through.
             int before = self.purchaseCount;
+            int cost = ReadShrineCost(self);
             orig(self, interactor);
             WrapHook("shrine_used:compulsion", () =>
             {
                 if (self.purchaseCount == before) return;
-                EmitShrineUsed(self.GetComponent<PurchaseInteraction>(),
-                    interactor, "compulsion", "success");
+                EmitShrineUsed(cost, interactor, "compulsion", "success");
             });
         }
 
@@ -284,13 +284,13 @@ namespace RoR2ItemSync
             ShrineCatastropheBehavior self, Interactor interactor)
         {
             int before = ReadIntField(_shrineCatastrophePurchaseCountField, self);
+            int cost = ReadShrineCost(self);
             orig(self, interactor);
             WrapHook("shrine_used:descent", () =>
             {
                 if (ReadIntField(_shrineCatastrophePurchaseCountField, self) == before)
                     return;
-                EmitShrineUsed(self.GetComponent<PurchaseInteraction>(),
-                    interactor, "descent", "success");
+                EmitShrineUsed(cost, interactor, "descent", "success");
             });
         }
 
@@ -300,12 +300,12 @@ namespace RoR2ItemSync
         {
             // Malice has no before/after check. It emits after every call made while the network
             // server is active.
+            int cost = ReadShrineCost(self);
             orig(self, interactor);
             if (!NetworkServer.active) return;
             WrapHook("shrine_used:malice", () =>
             {
-                EmitShrineUsed(self.GetComponent<PurchaseInteraction>(),
-                    interactor, "malice", "success");
+                EmitShrineUsed(cost, interactor, "malice", "success");
             });
         }
 
@@ -316,25 +316,30 @@ namespace RoR2ItemSync
             // Endowment emits only when _purchased goes from false to true during this call. A
             // repeat use or an unreadable field emits nothing.
             bool alreadyUsed = ReadBoolField(_shrineDreadPurchasedField, self);
+            int cost = ReadShrineCost(self);
             orig(self, interactor);
             WrapHook("shrine_used:endowment", () =>
             {
                 if (alreadyUsed || !ReadBoolField(_shrineDreadPurchasedField, self))
                     return;
-                EmitShrineUsed(self.GetComponent<PurchaseInteraction>(),
-                    interactor, "endowment", "success");
+                EmitShrineUsed(cost, interactor, "endowment", "success");
             });
         }
 
-        private static void EmitShrineUsed(PurchaseInteraction purchase,
+        // Read before the original runs, since a use can raise the price of the next one, so
+        // shrine_used reports the cost that was paid. If cost cannot be read, it stays 0 rather
+        // than aborting the event.
+        private static int ReadShrineCost(MonoBehaviour shrine)
+        {
+            try { return shrine != null ? shrine.GetComponent<PurchaseInteraction>()?.cost ?? 0 : 0; }
+            catch { return 0; }
+        }
+
+        private static void EmitShrineUsed(int cost,
             Interactor interactor, string kind, string outcome,
             string sourceId = null, PickupIndex? rolledPickup = null,
             uint? goldGained = null)
         {
-            int cost = 0;
-            // If cost cannot be read, it stays 0 rather than aborting the event.
-            try { if (purchase != null) cost = purchase.cost; }
-            catch { }
             CharacterBody body = interactor != null
                 ? interactor.GetComponent<CharacterBody>() : null;
             CharacterMaster master = body?.master;
@@ -471,8 +476,8 @@ namespace RoR2ItemSync
                 try
                 {
                     sceneType = EnumName<SceneType>.Of(scene.sceneType);
-                    // Both Menu and UntimedStage scenes count as interstitial.
-                    isInterstitial = scene.sceneType == SceneType.Menu ||
+                    // Both Intermission (the Bazaar) and UntimedStage scenes count as interstitial.
+                    isInterstitial = scene.sceneType == SceneType.Intermission ||
                         scene.sceneType == SceneType.UntimedStage;
                 }
                 catch { }

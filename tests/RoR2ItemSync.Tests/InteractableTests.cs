@@ -120,6 +120,7 @@ namespace RoR2ItemSync.Tests
                 host.Run($"use {chance}");
                 var won = await client.Expect("shrine_used");
                 Assert.Equal("success", (string)won["shrine"]["outcome"]);
+                Assert.Equal(23, (int)won["shrine"]["cost"]);
                 Assert.Equal($"shrine:{chance}", (string)won["source_id"]);
                 Assert.Equal("Tier1", (string)won["pickup"]["tier"]);
                 host.Run($"use {host.Run("spawn shrine blood")}");

@@ -173,6 +173,8 @@ namespace RoR2ItemSync.Tests
             var sixth = await client.Expect("stage_changed", m => (int)m["stage"]["number"] == 6);
             Assert.Equal(1, (int)sixth["stage"]["loop"]);
             Assert.Equal(1, (int)(await client.Expect("loop_started"))["loop"]);
+            host.Run("stage bazaar");
+            Assert.True((bool)(await client.Expect("stage_changed", m => (string)m["stage"]["scene_name"] == "bazaar"))["stage"]["is_interstitial"]);
         }
 
         [Fact]
@@ -198,6 +200,8 @@ namespace RoR2ItemSync.Tests
             var ended = await client.Expect("run_ended");
             Assert.Equal("defeated", (string)ended["outcome"]);
             Assert.Equal(new JObject { ["name"] = "StandardLoss", ["is_win"] = false, ["text"] = "The planet has killed you." }, ended["ending"]);
+            await client.Send(new { type = "request_run_journal", event_types = new[] { "inventory_update" } });
+            Assert.Equal(0, (int)(await client.Expect("run_journal_response"))["matched_count"]);
             await Task.Delay(700);
             await client.Send(new { type = "ping" });
             Assert.Equal("menu", (string)(await client.Expect("pong"))["state"]);
