@@ -29,7 +29,7 @@ namespace RoR2ItemSync.Tests
                 host.Run($"use {chest}");
                 var opened = await client.Expect("chest_opened");
                 Assert.Equal("Alice", (string)opened["player"]["display_name"]);
-                Assert.Equal(new JObject { ["kind"] = "small", ["cost"] = 25, ["tier"] = "Tier1" }, opened["chest"]);
+                Assert.Equal(new JObject { ["kind"] = "small", ["cost"] = 25, ["tier"] = "Tier1" }, opened["chest"], JToken.EqualityComparer);
                 Assert.Equal(75, (int)opened["balances_after"]["gold"]);
                 Assert.Equal("Syringe", (string)opened["pickup"]["id"]);
                 Assert.Equal($"chest:{chest}", (string)opened["source_id"]);
@@ -58,20 +58,20 @@ namespace RoR2ItemSync.Tests
                 var drone = host.Run("spawn drone Drone1Master");
                 var update = await client.Expect("inventory_update", m => m["world"]["shops_remaining"].Value<int>() == 1);
                 Assert.Equal(new[] { "Crowbar", "???", "Bandolier" }, update["world"]["shop_items"].Select(i => (string)i["name"]));
-                Assert.Equal(new JObject { ["body_name"] = "Drone1Body", ["name"] = "Gunner Drone", ["cost"] = 40 }, update["world"]["drones"].Single());
+                Assert.Equal(new JObject { ["body_name"] = "Drone1Body", ["name"] = "Gunner Drone", ["cost"] = 40 }, update["world"]["drones"].Single(), JToken.EqualityComparer);
                 Assert.Equal(1, (int)update["world"]["specials"]["printers"]);
 
                 host.Run($"use {shop}");
                 Assert.Equal("shop", (string)(await client.Expect("purchase_made"))["purchase"]["source"]);
                 host.Run($"use {multishop.Split(' ')[1]}");
                 var bought = await client.Expect("purchase_made");
-                Assert.Equal(new JObject { ["source"] = "multishop", ["cost"] = 25, ["currency"] = "gold" }, bought["purchase"]);
+                Assert.Equal(new JObject { ["source"] = "multishop", ["cost"] = 25, ["currency"] = "gold" }, bought["purchase"], JToken.EqualityComparer);
                 host.Run($"use {printer}");
                 var printed = await client.Expect("purchase_made");
-                Assert.Equal(new JObject { ["source"] = "printer", ["cost"] = 1, ["currency"] = "items" }, printed["purchase"]);
+                Assert.Equal(new JObject { ["source"] = "printer", ["cost"] = 1, ["currency"] = "items" }, printed["purchase"], JToken.EqualityComparer);
                 host.Run($"use {pod}");
                 var lunar = await client.Expect("purchase_made");
-                Assert.Equal(new JObject { ["source"] = "lunar_pod", ["cost"] = 2, ["currency"] = "lunar" }, lunar["purchase"]);
+                Assert.Equal(new JObject { ["source"] = "lunar_pod", ["cost"] = 2, ["currency"] = "lunar" }, lunar["purchase"], JToken.EqualityComparer);
                 host.Run($"use {drone}");
                 var summoned = await client.Expect("purchase_made");
                 Assert.Equal("Gunner Drone", (string)summoned["purchase"]["name"]);
@@ -116,7 +116,7 @@ namespace RoR2ItemSync.Tests
                 var chance = host.Run("spawn shrine chance");
                 host.Run($"use {chance} 1 fail");
                 var failed = await client.Expect("shrine_used");
-                Assert.Equal(new JObject { ["kind"] = "chance", ["cost"] = 17, ["outcome"] = "fail" }, failed["shrine"]);
+                Assert.Equal(new JObject { ["kind"] = "chance", ["cost"] = 17, ["outcome"] = "fail" }, failed["shrine"], JToken.EqualityComparer);
                 host.Run($"use {chance}");
                 var won = await client.Expect("shrine_used");
                 Assert.Equal("success", (string)won["shrine"]["outcome"]);
@@ -158,8 +158,8 @@ namespace RoR2ItemSync.Tests
                 var world = (await client.Expect("inventory_update", m => m["world"]["shrines"].Count() == 2))["world"];
                 Assert.Equal(5, (int)world["chests_remaining"]);
                 Assert.Equal(1, (int)world["equipment_barrels_remaining"]);
-                Assert.Equal(new JObject { ["small"] = 1, ["large"] = 1, ["legendary"] = 1, ["lunar"] = 1, ["equipment"] = 1, ["void"] = 1 }, world["chests_by_kind"]);
-                Assert.Equal(new JObject { ["newt_altars"] = 1, ["lunar_pods"] = 1, ["scrappers"] = 1, ["void_cradles"] = 1, ["printers"] = 0 }, world["specials"]);
+                Assert.Equal(new JObject { ["small"] = 1, ["large"] = 1, ["legendary"] = 1, ["lunar"] = 1, ["equipment"] = 1, ["void"] = 1 }, world["chests_by_kind"], JToken.EqualityComparer);
+                Assert.Equal(new JObject { ["newt_altars"] = 1, ["lunar_pods"] = 1, ["scrappers"] = 1, ["void_cradles"] = 1, ["printers"] = 0 }, world["specials"], JToken.EqualityComparer);
                 Assert.Equal("Tier3", (string)world["command_items"].Single()["tier"]);
                 Assert.Equal(JTokenType.Null, world["shrines"].First(s => (string)s["kind"] == "cleanse")["uses_left"].Type);
                 Assert.Equal(1, (int)world["shrines"].First(s => (string)s["kind"] == "woods")["uses_left"]);

@@ -26,7 +26,7 @@ namespace RoR2ItemSync.Tests
             var summary = await client.Expect("run_summary");
             Assert.Equal("stat_sheet", (string)summary["source"]);
             Assert.Equal(1, (int)summary["stage_clear_count"]);
-            Assert.Equal(new JObject { ["Tier1"] = 2, ["Tier3"] = 1 }, summary["items_by_tier"]);
+            Assert.Equal(new JObject { ["Tier1"] = 2, ["Tier3"] = 1 }, summary["items_by_tier"], JToken.EqualityComparer);
             Assert.Equal(1, (int)summary["total_deaths"]);
             Assert.Equal(1, (int)summary["deaths_by_player"]["76561198000000002"]);
             var alice = summary["players"][0];
@@ -58,7 +58,7 @@ namespace RoR2ItemSync.Tests
             await client.Expect("stage_changed");
             await client.Send(new { type = "request_loadout" });
             var players = (await client.Expect("loadout_response"))["players"];
-            Assert.Equal(new JObject { ["id"] = "FireFMJ", ["name"] = "Phase Round", ["variant_index"] = 0 }, players[0]["skills"]["secondary"]);
+            Assert.Equal(new JObject { ["id"] = "FireFMJ", ["name"] = "Phase Round", ["variant_index"] = 0 }, players[0]["skills"]["secondary"], JToken.EqualityComparer);
             Assert.Equal(new[] { "HuntressPrimary", "HuntressSecondary", "HuntressBlink", "HuntressArrowRain" },
                 new[] { "primary", "secondary", "utility", "special" }.Select(s => (string)players[1]["skills"][s]["id"]));
         }
@@ -70,7 +70,7 @@ namespace RoR2ItemSync.Tests
             using var client = await host.Connect();
             await client.Send(new { type = "request_challenges" });
             var challenges = (await client.Expect("challenges"))["challenges"];
-            Assert.Equal(new JObject { ["id"] = "KillEliteMonster", ["name"] = "Elite Slayer", ["description"] = "Defeat an Elite monster.", ["unlocked"] = true }, challenges[0]);
+            Assert.Equal(new JObject { ["id"] = "KillEliteMonster", ["name"] = "Elite Slayer", ["description"] = "Defeat an Elite monster.", ["unlocked"] = true }, challenges[0], JToken.EqualityComparer);
             Assert.False((bool)challenges.First(c => (string)c["id"] == "Discover10UniqueTier1")["unlocked"]);
         }
 
@@ -121,7 +121,7 @@ namespace RoR2ItemSync.Tests
             await client.Send(new { type = "request_modded_items" });
             var start = await client.Expect("modded_items_start");
             Assert.Equal(4, (int)start["count"]);
-            Assert.Equal(new JObject { ["id"] = "ancient_relics", ["name"] = "Ancient Relics", ["version"] = "1.4.2", ["count"] = 4 }, start["mods"].Single());
+            Assert.Equal(new JObject { ["id"] = "ancient_relics", ["name"] = "Ancient Relics", ["version"] = "1.4.2", ["count"] = 4 }, start["mods"].Single(), JToken.EqualityComparer);
             var items = new JObject[4];
             for (var i = 0; i < 4; i++) items[i] = (JObject)(await client.Expect("modded_item"))["item"];
             Assert.Equal(new[] { "item_relic_of_force", "item_relic_of_time", "item_relic_shard", "equipment_relic_lantern" }, items.Select(i => (string)i["id"]));

@@ -111,7 +111,7 @@ namespace RoR2ItemSync.Tests
             host.Run("die 1 LemurianBody elite");
             var died = await client.Expect("player_died");
             Assert.Equal("Alice", (string)died["player"]["display_name"]);
-            Assert.Equal(new JObject { ["kind"] = "monster", ["body_name"] = "LemurianBody", ["name"] = "Lemurian", ["is_elite"] = true }, died["killed_by"]);
+            Assert.Equal(new JObject { ["kind"] = "monster", ["body_name"] = "LemurianBody", ["name"] = "Lemurian", ["is_elite"] = true }, died["killed_by"], JToken.EqualityComparer);
             host.Run("die 2 fall");
             Assert.Equal("fall", (string)(await client.Expect("player_died"))["killed_by"]["kind"]);
             host.Run("respawn 1");
@@ -166,7 +166,7 @@ namespace RoR2ItemSync.Tests
             Assert.Equal("TitanBody", (string)update["world"]["boss"]["body_name"]);
             host.Run($"defeat {boss}");
             var defeated = await client.Expect("boss_defeated");
-            Assert.Equal(new JObject { ["body_name"] = "TitanBody", ["count"] = 1, ["is_elite"] = true }, defeated["bosses"].Single());
+            Assert.Equal(new JObject { ["body_name"] = "TitanBody", ["count"] = 1, ["is_elite"] = true }, defeated["bosses"].Single(), JToken.EqualityComparer);
             host.Run("teleporter charged");
             await client.Expect("teleporter_charged");
             foreach (var scene in new[] { "blackbeach", "goolake", "frozenwall", "dampcavesimple", "golemplains" }) host.Run("stage " + scene);
@@ -199,7 +199,7 @@ namespace RoR2ItemSync.Tests
             Assert.True((bool)final["final"]);
             var ended = await client.Expect("run_ended");
             Assert.Equal("defeated", (string)ended["outcome"]);
-            Assert.Equal(new JObject { ["name"] = "StandardLoss", ["is_win"] = false, ["text"] = "The planet has killed you." }, ended["ending"]);
+            Assert.Equal(new JObject { ["name"] = "StandardLoss", ["is_win"] = false, ["text"] = "The planet has killed you." }, ended["ending"], JToken.EqualityComparer);
             await client.Send(new { type = "request_run_journal", event_types = new[] { "inventory_update" } });
             Assert.Equal(0, (int)(await client.Expect("run_journal_response"))["matched_count"]);
             await Task.Delay(700);
