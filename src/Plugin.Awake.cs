@@ -1508,7 +1508,7 @@ namespace RoR2ItemSync
             // place.
             StartCoroutine(InventoryPollLoop());
             StartCoroutine(HeartbeatLoop());
-            Log.LogInfo("RoR2ItemSync v2.1.0 loaded.");
+            Log.LogInfo(PluginName + " v" + PluginVersion + " loaded.");
         }
     }
 }

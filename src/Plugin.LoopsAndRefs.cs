@@ -583,7 +583,7 @@ namespace RoR2ItemSync
                 {
                     // A chest is emitted only after 4 s pending. Removal and collection happen
                     // together under the lock, so each chest is emitted once.
-                    if (now - kvp.Value.OpenedAtRealtime > 4f)
+                    if (now - kvp.Value.OpenedAtRealtime > ChestPendingTimeoutSeconds)
                     {
                         (staleKeys ??= new List<ChestBehavior>()).Add(kvp.Key);
                         (ready ??= new List<PendingChestOpen>()).Add(kvp.Value);

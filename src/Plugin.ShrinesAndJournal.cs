@@ -133,7 +133,7 @@ namespace RoR2ItemSync
             return new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["type"] = type,
-                ["schema_version"] = 2,
+                ["schema_version"] = LiveSchemaVersion,
                 ["timestamp"] = DateTime.UtcNow.ToString("o"),
                 ["sequence"] = Interlocked.Increment(ref _broadcastSequence),
                 ["state"] = ComputeGameState(),

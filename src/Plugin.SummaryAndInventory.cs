@@ -208,7 +208,7 @@ namespace RoR2ItemSync
             // A missing request or limit means the maximum of 2000. Out-of-range values are
             // clamped, so -5 becomes 0 and 5000 becomes 2000. A limit of 0 still counts matches
             // and returns no entries.
-            var limit = Mathf.Clamp(request?.Limit ?? 2000, 0, 2000);
+            var limit = Mathf.Clamp(request?.Limit ?? RunJournalDefaultLimit, 0, RunJournalMaxLimit);
             long? sinceSequence = request?.SinceSequence;
             int? stageNumber = request?.StageNumber;
             HashSet<string> severitySet = BuildFilterSet(request?.Severities);
@@ -662,7 +662,7 @@ namespace RoR2ItemSync
 
             // The world scan runs on a 5 s timer rather than on every broadcast,
             // unless the caller forces a fresh scan.
-            if (forceScan || Time.unscaledTime - _lastWorldScanTime >= 5f)
+            if (forceScan || Time.unscaledTime - _lastWorldScanTime >= WorldScanInterval)
             {
                 _lastWorldScanTime = Time.unscaledTime;
                 ScanWorldState();
