@@ -643,13 +643,13 @@ namespace RoR2ItemSync
                         player["display_name"], stageNumber, _server?.SessionCount ?? 0));
                 });
             };
-            global::RoR2.Inventory.ItemTransformation.onItemTransformedServerGlobal += delegate(global::RoR2.Inventory.ItemTransformation.TryTransformResult result)
+            Inventory.ItemTransformation.onItemTransformedServerGlobal += delegate(Inventory.ItemTransformation.TryTransformResult result)
             {
                 WrapHook("item_transformed", delegate()
                 {
                     try
                     {
-                        global::RoR2.Inventory receiver = result.transformedObject as global::RoR2.Inventory;
+                        Inventory receiver = result.transformedObject as Inventory;
                         CharacterMaster master = receiver == null ? null : receiver.GetComponent<CharacterMaster>();
                         PlayerCharacterMasterController pcmc = master == null ? null : master.playerCharacterMasterController;
                         // Only transformations in a player's inventory are reported.
@@ -777,7 +777,7 @@ namespace RoR2ItemSync
                     StartCoroutine(ForcedWorldScanNextFrame());
                 });
             };
-            global::RoR2.TeleporterInteraction.onTeleporterBeginChargingGlobal += delegate(global::RoR2.TeleporterInteraction _)
+            TeleporterInteraction.onTeleporterBeginChargingGlobal += delegate(TeleporterInteraction _)
             {
                 WrapHook("teleporter_activated", delegate()
                 {
@@ -788,7 +788,7 @@ namespace RoR2ItemSync
                     }, true);
                 });
             };
-            global::RoR2.TeleporterInteraction.onTeleporterChargedGlobal += delegate(global::RoR2.TeleporterInteraction _)
+            TeleporterInteraction.onTeleporterChargedGlobal += delegate(TeleporterInteraction _)
             {
                 WrapHook("teleporter_charged", delegate()
                 {
@@ -1343,14 +1343,14 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    List<ValueTuple<ShopTerminalBehavior, PurchaseInteraction>> terminals = new List<ValueTuple<ShopTerminalBehavior, PurchaseInteraction>>();
+                    List<(ShopTerminalBehavior, PurchaseInteraction)> terminals = new List<(ShopTerminalBehavior, PurchaseInteraction)>();
                     foreach (GameObject obj in self.terminalGameObjectsList)
                     {
                         if (obj == null)
                         {
                             continue;
                         }
-                        terminals.Add(new ValueTuple<ShopTerminalBehavior, PurchaseInteraction>(
+                        terminals.Add((
                             obj.GetComponent<ShopTerminalBehavior>(),
                             obj.GetComponent<PurchaseInteraction>()));
                     }

@@ -645,7 +645,7 @@ namespace RoR2ItemSync
         // Stat entries frozen from a player's sheet at destroy time. Each value is
         // an independent copy, not the component or its sheet.
         private readonly Dictionary<string, Dictionary<string, object>> _frozenPlayerStats = new Dictionary<string, Dictionary<string, object>>(StringComparer.Ordinal);
-        private readonly Dictionary<RoR2.Stats.PlayerStatsComponent, string[]> _statIdentities =
+        private readonly Dictionary<PlayerStatsComponent, string[]> _statIdentities =
             new Dictionary<PlayerStatsComponent, string[]>();
 
         internal static volatile string LastBroadcast = null;

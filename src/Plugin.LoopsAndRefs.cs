@@ -177,8 +177,8 @@ namespace RoR2ItemSync
             {
                 // Assigns only on change, so the per-frame loop doesn't rewrite cursor state each
                 // frame.
-                if (UnityEngine.Cursor.lockState != UnityEngine.CursorLockMode.None) { UnityEngine.Cursor.lockState = UnityEngine.CursorLockMode.None; }
-                if (!UnityEngine.Cursor.visible) { UnityEngine.Cursor.visible = true; }
+                if (Cursor.lockState != CursorLockMode.None) { Cursor.lockState = CursorLockMode.None; }
+                if (!Cursor.visible) { Cursor.visible = true; }
                 yield return null;
             }
         }
@@ -204,7 +204,7 @@ namespace RoR2ItemSync
                     ComputeGameState();
 
                     // In lobby / no active run - nothing to sync
-                    if (RoR2.Run.instance == null) continue;
+                    if (Run.instance == null) continue;
 
                     // Snapshot when a journal cadence has elapsed OR a
                     // client is connected (the client follows the live stream)
@@ -564,7 +564,7 @@ namespace RoR2ItemSync
         {
             // With no run, pending chests and drops from the last run are discarded instead of
             // being emitted into the next one.
-            if (RoR2.Run.instance == null)
+            if (Run.instance == null)
             {
                 lock (_chestLock)
                 {

@@ -32,9 +32,9 @@ namespace RoR2ItemSync
 
             string gameState = "menu";
             // A live Run takes precedence over a PreGameController when both exist.
-            if (RoR2.Run.instance != null)
+            if (Run.instance != null)
                 gameState = "in_run";
-            else if (RoR2.PreGameController.instance != null)
+            else if (PreGameController.instance != null)
                 gameState = "pregame";
 
             _cachedGameState = gameState;
@@ -78,7 +78,7 @@ namespace RoR2ItemSync
             {
                 action();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // The throttle key is per hook, so one failing hook cannot silence another hook's
                 // warnings.
@@ -94,7 +94,7 @@ namespace RoR2ItemSync
                 // filled until the next prewarm.
                 _itemPackIdCache.Clear();
                 _equipmentPackIdCache.Clear();
-                foreach (var pack in RoR2.ContentManagement.ContentManager.allLoadedContentPacks)
+                foreach (var pack in ContentManager.allLoadedContentPacks)
                 {
                     string id = pack.identifier ?? "?";
                     foreach (var item in pack.itemDefs)

@@ -78,7 +78,7 @@ namespace RoR2ItemSync
             if ((session == null) || !session.IsConnected || (payload == null)) { return; }
             // A full send queue disconnects the session rather than silently dropping a response
             // the client is waiting for.
-            if (!_callerSendQueue.TryEnqueue(new ValueTuple<SyncBehavior, object>(session, payload)))
+            if (!_callerSendQueue.TryEnqueue((session, payload)))
             {
                 session.Disconnect("Response queue is full. Reconnect and retry.");
                 return;
@@ -831,7 +831,7 @@ namespace RoR2ItemSync
             // A request slot is reserved before enqueueing. If the queue rejects the item, the
             // slot is released here so the session's reservation does not leak.
             if ((session == null) || !session.ReserveRequest()) { return false; }
-            if (_requests.TryEnqueue(new ValueTuple<SyncBehavior, string, RunJournalRequest>(session, type, journal))) { return true; }
+            if (_requests.TryEnqueue((session, type, journal))) { return true; }
             session.ReleaseRequest();
             return false;
         }

@@ -54,13 +54,13 @@ namespace RoR2ItemSync
     /// <summary>
     /// Thread-static, so only hooks running on the thread that set the attempt can see it.
     /// </summary>
-    [System.ThreadStatic] private static PickupAttempt _activePickupAttempt;
+    [ThreadStatic] private static PickupAttempt _activePickupAttempt;
     private Hook _pickupNotificationHook;
     private Hook _scrapperBeginHook;
     private Hook _scrapperBeginIntHook;
-    private static RoR2.ScrapperController _lastScrapScrapper;
-    private static System.Collections.Generic.Dictionary<string, object> _lastGoodRunSummary;
-    private static System.Collections.Generic.Dictionary<string, object> _lastGoodSnapshot;
+    private static ScrapperController _lastScrapScrapper;
+    private static Dictionary<string, object> _lastGoodRunSummary;
+    private static Dictionary<string, object> _lastGoodSnapshot;
     private static object _lastGoodTimer;
     private static string _runOutcome;
     private static string _runEndingName;
@@ -88,9 +88,9 @@ namespace RoR2ItemSync
     private const float ChestPendingTimeoutSeconds = 4f;
     private const float ChestDropEchoWindowSeconds = 15f;
     private const int MaxRecentChestDrops = 32;
-    [System.ThreadStatic] private static bool _inShrineChanceDrop;
-    [System.ThreadStatic] private static string _shrineChanceSourceId;
-    [System.ThreadStatic] private static RoR2.PickupIndex _shrineChanceRolledPickup;
+    [ThreadStatic] private static bool _inShrineChanceDrop;
+    [ThreadStatic] private static string _shrineChanceSourceId;
+    [ThreadStatic] private static PickupIndex _shrineChanceRolledPickup;
     private static FieldInfo _shrineCatastrophePurchaseCountField;
     private static FieldInfo _shrineDreadPurchasedField;
     private static MethodInfo _statManagerForceUpdate;
@@ -104,7 +104,7 @@ namespace RoR2ItemSync
     private bool _handoffQuitting;
     private bool _lastGoodRunSummaryIsFinal;
     private bool _handoffIsHost;
-    private MonoMod.RuntimeDetour.Hook _playerStatsDestroyHook;
+    private Hook _playerStatsDestroyHook;
 
     private static int _journalStreamOverflow;
     private static volatile bool _journalStreamRunning;

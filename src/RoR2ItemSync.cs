@@ -2,7 +2,6 @@ using BepInEx;
 using RoR2;
 using RoR2.ExpansionManagement;
 using RoR2.Skills;
-using RoR2ItemSync;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

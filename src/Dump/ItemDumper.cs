@@ -287,11 +287,11 @@ namespace RoR2ItemSync.Dump
             return strings;
         }
 
-        internal static string ColorToHex(UnityEngine.Color color)
+        internal static string ColorToHex(Color color)
         {
             // The Color32 cast clamps each channel to 0..1 and scales it to 0..255. Alpha is
             // dropped, so (1, 0.5, 0) gives "#FF8000".
-            var color32 = (UnityEngine.Color32)color;
+            var color32 = (Color32)color;
             return $"#{color32.r:X2}{color32.g:X2}{color32.b:X2}";
         }
 
