@@ -494,8 +494,6 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    CharacterMaster master = giveMaster;
-                    PlayerCharacterMasterController pcmc = givePcmc;
                     ItemDef def = ItemCatalog.GetItemDef(itemIndex);
                     // NoTier items are left out of pickup_granted.
                     if (def == null || def.tier == ItemTier.NoTier)
@@ -508,14 +506,14 @@ namespace RoR2ItemSync
                     {
                         return;
                     }
-                    CharacterBody body = master.GetBody();
-                    NetworkUser netUser = pcmc.networkUser;
+                    CharacterBody body = giveMaster.GetBody();
+                    NetworkUser netUser = givePcmc.networkUser;
                     bool isHighlight = def.tier == ItemTier.Tier3;
                     string highlightReason = isHighlight ? "legendary_pickup" : null;
                     EmitRunEvent("pickup_granted", isHighlight ? "major" : "minor", delegate(Dictionary<string, object> payload)
                     {
                         payload["source"] = "give_item";
-                        payload["player"] = BuildPlayerBlock(body, master, netUser);
+                        payload["player"] = BuildPlayerBlock(body, giveMaster, netUser);
                         payload["item"] = haveBefore
                             ? BuildGrantItemRef(pickupDef, count, self, itemIndex, gPermBefore, gTempBefore, gChanBefore)
                             : BuildPickupRef(pickupDef, count, false);
@@ -547,9 +545,8 @@ namespace RoR2ItemSync
                 }
                 WrapHook("player_died", delegate()
                 {
-                    PlayerCharacterMasterController pcmc = victimPcmc;
                     CharacterBody body = damageReport.victimBody;
-                    NetworkUser netUser = pcmc.networkUser;
+                    NetworkUser netUser = victimPcmc.networkUser;
                     Dictionary<string, object> player = BuildPlayerBlock(body, victimMaster, netUser);
                     // Deaths are counted per network user id. A player block with no id is not
                     // counted, but the event is still sent.

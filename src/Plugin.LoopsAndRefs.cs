@@ -378,11 +378,9 @@ namespace RoR2ItemSync
             try
             {
                 bool found = false;
-                var packs = ContentManager.allLoadedContentPacks;
-                foreach (ReadOnlyContentPack pack in packs)
+                foreach (ReadOnlyContentPack pack in ContentManager.allLoadedContentPacks)
                 {
-                    var defs = pack.itemDefs;
-                    foreach (ItemDef d in defs)
+                    foreach (ItemDef d in pack.itemDefs)
                     {
                         if (d != null && d.itemIndex == idx) { result = pack.identifier ?? "?"; found = true; break; }
                     }
@@ -401,11 +399,9 @@ namespace RoR2ItemSync
             try
             {
                 bool found = false;
-                var packs = ContentManager.allLoadedContentPacks;
-                foreach (ReadOnlyContentPack pack in packs)
+                foreach (ReadOnlyContentPack pack in ContentManager.allLoadedContentPacks)
                 {
-                    var defs = pack.equipmentDefs;
-                    foreach (EquipmentDef d in defs)
+                    foreach (EquipmentDef d in pack.equipmentDefs)
                     {
                         if (d != null && d.equipmentIndex == idx) { result = pack.identifier ?? "?"; found = true; break; }
                     }
@@ -795,30 +791,22 @@ namespace RoR2ItemSync
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static string ClassifyHallowedConceptsShrine(GameObject go, out MonoBehaviour shrine)
         {
-            var shrineCompulsion = go.GetComponent<ShrineCompulsionBehaviour>();
-            MonoBehaviour candidate = shrineCompulsion;
             // The out value is set before each test, so it is null whenever the method returns
             // null.
-            shrine = shrineCompulsion;
-            if (candidate != null)
+            shrine = go.GetComponent<ShrineCompulsionBehaviour>();
+            if (shrine != null)
                 return "compulsion";
 
-            var shrineCatastrophe = go.GetComponent<ShrineCatastropheBehavior>();
-            candidate = shrineCatastrophe;
-            shrine = shrineCatastrophe;
-            if (candidate != null)
+            shrine = go.GetComponent<ShrineCatastropheBehavior>();
+            if (shrine != null)
                 return "descent";
 
-            var shrineDeath = go.GetComponent<ShrineDeathBehavior>();
-            candidate = shrineDeath;
-            shrine = shrineDeath;
-            if (candidate != null)
+            shrine = go.GetComponent<ShrineDeathBehavior>();
+            if (shrine != null)
                 return "malice";
 
-            var shrineDread = go.GetComponent<ShrineDreadBehavior>();
-            candidate = shrineDread;
-            shrine = shrineDread;
-            if (candidate != null)
+            shrine = go.GetComponent<ShrineDreadBehavior>();
+            if (shrine != null)
                 return "endowment";
 
             return null;
@@ -873,11 +861,11 @@ namespace RoR2ItemSync
                             return Math.Max(0, sb.maxPurchaseCount - ReadIntField(_shrineCombatPurchaseCountField, sb));
                         }
                     case "blood":
-                        return Math.Max(0, ((ShrineBloodBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineBloodPurchaseCountField, (ShrineBloodBehavior)tracked.Shrine));
+                        return Math.Max(0, ((ShrineBloodBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineBloodPurchaseCountField, tracked.Shrine));
                     case "order":
-                        return Math.Max(0, ((ShrineRestackBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineRestackPurchaseCountField, (ShrineRestackBehavior)tracked.Shrine));
+                        return Math.Max(0, ((ShrineRestackBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineRestackPurchaseCountField, tracked.Shrine));
                     case "woods":
-                        return Math.Max(0, ((ShrineHealingBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineHealingPurchaseCountField, (ShrineHealingBehavior)tracked.Shrine));
+                        return Math.Max(0, ((ShrineHealingBehavior)tracked.Shrine).maxPurchaseCount - ReadIntField(_shrineHealingPurchaseCountField, tracked.Shrine));
                     case "mountain":
                         var shrineBoss = (ShrineBossBehavior)tracked.Shrine;
                         return Math.Max(0, shrineBoss.maxPurchaseCount - ReadShrineBossPurchaseCount(shrineBoss));

@@ -507,10 +507,9 @@ namespace RoR2ItemSync
             {
                 try
                 {
-                    var networkUserId = netUser.id;
                     // For a human player, a failure here returns "" and does not fall back to the
                     // master or body ids.
-                    return networkUserId.value.ToString();
+                    return netUser.id.value.ToString();
                 }
                 catch { return ""; }
             }
@@ -546,8 +545,7 @@ namespace RoR2ItemSync
             {
                 if (netUser != null)
                 {
-                    var npn = netUser.GetNetworkPlayerName();
-                    return npn.GetResolvedName();
+                    return netUser.GetNetworkPlayerName().GetResolvedName();
                 }
             }
             catch { }

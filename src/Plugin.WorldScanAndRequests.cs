@@ -492,9 +492,8 @@ namespace RoR2ItemSync
             _cachedCommandItems.Clear();
             try
             {
-                foreach (var kvp in _trackedPickers)
+                foreach (PickupPickerController ctrl in _trackedPickers)
                 {
-                    PickupPickerController ctrl = kvp;
                     if (ctrl == null)
                     {
                         continue;
@@ -574,9 +573,8 @@ namespace RoR2ItemSync
             // from purchase interactables.
             try
             {
-                foreach (var kvp in _trackedPickers)
+                foreach (PickupPickerController ctrl in _trackedPickers)
                 {
-                    PickupPickerController ctrl = kvp;
                     if (ctrl == null)
                     {
                         continue;
