@@ -307,7 +307,7 @@ namespace RoR2ItemSync
                 }
                 Inventory grantInv = null;
                 ItemIndex grantItemIndex = ItemIndex.None;
-                int gPermBefore = 0, gTempBefore = 0, gChanBefore = 0;
+                int permBefore = 0, tempBefore = 0, chanBefore = 0;
                 EquipmentState equipmentBefore = EquipmentState.empty;
                 // Read before orig so that a pickup already consumed before this attempt is not
                 // taken as proof that this attempt succeeded.
@@ -324,9 +324,9 @@ namespace RoR2ItemSync
                             grantItemIndex = capturedDef.itemIndex;
                             if (grantItemIndex != ItemIndex.None)
                             {
-                                gPermBefore = grantInv.GetItemCountPermanent(grantItemIndex);
-                                gTempBefore = grantInv.GetItemCountTemp(grantItemIndex);
-                                gChanBefore = grantInv.GetItemCountChanneled(grantItemIndex);
+                                permBefore = grantInv.GetItemCountPermanent(grantItemIndex);
+                                tempBefore = grantInv.GetItemCountTemp(grantItemIndex);
+                                chanBefore = grantInv.GetItemCountChanneled(grantItemIndex);
                             }
                         }
                     }
@@ -386,9 +386,9 @@ namespace RoR2ItemSync
                     {
                         if (grantItemIndex != ItemIndex.None)
                         {
-                            granted = grantInv.GetItemCountPermanent(grantItemIndex) > gPermBefore ||
-                                grantInv.GetItemCountTemp(grantItemIndex) > gTempBefore ||
-                                grantInv.GetItemCountChanneled(grantItemIndex) > gChanBefore;
+                            granted = grantInv.GetItemCountPermanent(grantItemIndex) > permBefore ||
+                                grantInv.GetItemCountTemp(grantItemIndex) > tempBefore ||
+                                grantInv.GetItemCountChanneled(grantItemIndex) > chanBefore;
                         }
                         else if (pickupDef.equipmentIndex != EquipmentIndex.None)
                         {
@@ -429,7 +429,7 @@ namespace RoR2ItemSync
                         payload["source"] = "pickup";
                         payload["player"] = BuildPlayerBlock(recipientBody, master, netUser);
                         payload["item"] = BuildGrantItemRef(pickupDef, 1, grantInv, grantItemIndex,
-                            gPermBefore, gTempBefore, gChanBefore);
+                            permBefore, tempBefore, chanBefore);
                         payload["timer"] = BuildTimerBlock();
                         payload["stage"] = BuildStageBlock();
                         if (highlightReason != null)
@@ -468,13 +468,13 @@ namespace RoR2ItemSync
                     orig(self, itemIndex, count);
                     return;
                 }
-                int gPermBefore = 0, gTempBefore = 0, gChanBefore = 0;
+                int permBefore = 0, tempBefore = 0, chanBefore = 0;
                 bool haveBefore = false;
                 try
                 {
-                    gPermBefore = self.GetItemCountPermanent(itemIndex);
-                    gTempBefore = self.GetItemCountTemp(itemIndex);
-                    gChanBefore = self.GetItemCountChanneled(itemIndex);
+                    permBefore = self.GetItemCountPermanent(itemIndex);
+                    tempBefore = self.GetItemCountTemp(itemIndex);
+                    chanBefore = self.GetItemCountChanneled(itemIndex);
                     haveBefore = true;
                 }
                 catch
@@ -488,9 +488,9 @@ namespace RoR2ItemSync
                     // No event unless the counts could be read and at least one of permanent,
                     // temporary or channeled went up.
                     if (!haveBefore ||
-                        (self.GetItemCountPermanent(itemIndex) <= gPermBefore &&
-                         self.GetItemCountTemp(itemIndex) <= gTempBefore &&
-                         self.GetItemCountChanneled(itemIndex) <= gChanBefore))
+                        (self.GetItemCountPermanent(itemIndex) <= permBefore &&
+                         self.GetItemCountTemp(itemIndex) <= tempBefore &&
+                         self.GetItemCountChanneled(itemIndex) <= chanBefore))
                     {
                         return;
                     }
@@ -515,7 +515,7 @@ namespace RoR2ItemSync
                         payload["source"] = "give_item";
                         payload["player"] = BuildPlayerBlock(body, giveMaster, netUser);
                         payload["item"] = haveBefore
-                            ? BuildGrantItemRef(pickupDef, count, self, itemIndex, gPermBefore, gTempBefore, gChanBefore)
+                            ? BuildGrantItemRef(pickupDef, count, self, itemIndex, permBefore, tempBefore, chanBefore)
                             : BuildPickupRef(pickupDef, count, false);
                         payload["timer"] = BuildTimerBlock();
                         payload["stage"] = BuildStageBlock();

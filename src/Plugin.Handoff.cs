@@ -649,7 +649,7 @@ namespace RoR2ItemSync
             new Dictionary<PlayerStatsComponent, string[]>();
 
         internal static volatile string LastBroadcast = null;
-        private static readonly BoundedQueue<(SyncBehavior, string, RunJournalRequest)> _requests = new BoundedQueue<(SyncBehavior, string, RunJournalRequest)>(128);
+        private static readonly BoundedQueue<(SyncBehavior Session, string Type, RunJournalRequest Journal)> _requests = new BoundedQueue<(SyncBehavior, string, RunJournalRequest)>(128);
         private static readonly ConcurrentQueue<object> _broadcastQueue = new ConcurrentQueue<object>();
         private static readonly BoundedQueue<(SyncBehavior, object)> _callerSendQueue = new BoundedQueue<(SyncBehavior, object)>(32);
         private static readonly System.Threading.AutoResetEvent _serializeSignal = new System.Threading.AutoResetEvent(false);
@@ -671,7 +671,7 @@ namespace RoR2ItemSync
         private static long _journalNewestSequence = -1;
         private static string _journalRunId = "";
         private static readonly object _journalLock = new object();
-        private static readonly BoundedQueue<(string, Dictionary<string, object>)> _journalStreamQueue = new BoundedQueue<(string, Dictionary<string, object>)>(8192);
+        private static readonly BoundedQueue<(string RunId, Dictionary<string, object> Entry)> _journalStreamQueue = new BoundedQueue<(string, Dictionary<string, object>)>(8192);
         private static readonly System.Threading.AutoResetEvent _journalStreamSignal = new System.Threading.AutoResetEvent(false);
         private static volatile string _cachedGameState = "menu";
         private static string _cachedRoR2Version = "";
@@ -757,7 +757,7 @@ namespace RoR2ItemSync
                 {
                     // A null entry marks the end of a run: the file is closed and old exports are
                     // pruned.
-                    if (item.Item2 == null)
+                    if (item.Entry == null)
                     {
                         CloseJournalFile(prune: true, forget: true, ref state); // run-end marker
                         continue;
@@ -769,11 +769,11 @@ namespace RoR2ItemSync
                     }
                     // A change of run id, including the first record after a close that forgot the
                     // run, opens a new file.
-                    if (!string.Equals(state.openRunId, item.Item1, StringComparison.Ordinal))
+                    if (!string.Equals(state.openRunId, item.RunId, StringComparison.Ordinal))
                     {
                         CloseJournalFile(prune: true, forget: true, ref state); // new run: fresh file, prune old
                         state.openDir = ResolveJournalDir();
-                        string safeRunId = string.IsNullOrEmpty(item.Item1) ? "unknown" : item.Item1;
+                        string safeRunId = string.IsNullOrEmpty(item.RunId) ? "unknown" : item.RunId;
                         // An empty run id becomes "unknown", and only the first 8 characters go
                         // into the name. The timestamp is local time to the second, so two
                         // rotations with the same prefix in one second would share a file and
@@ -782,7 +782,7 @@ namespace RoR2ItemSync
                         state.openPath = Path.Combine(
                             state.openDir,
                             string.Format("run_{0:yyyyMMdd_HHmmss}_{1}.jsonl", DateTime.Now, shortId));
-                        state.openRunId = item.Item1;
+                        state.openRunId = item.RunId;
                         Log.LogInfo("[Journal] Streaming run journal to " + state.openPath);
                     }
                     if (state.writer == null)
@@ -792,7 +792,7 @@ namespace RoR2ItemSync
                         // at most the record being written.
                         state.writer = new StreamWriter(state.openPath, append: true) { AutoFlush = true };
                     }
-                    state.writer.WriteLine(JsonConvert.SerializeObject(item.Item2));
+                    state.writer.WriteLine(JsonConvert.SerializeObject(item.Entry));
                     state.writtenCount++;
                 }
                 catch (Exception ex)

@@ -238,20 +238,20 @@ namespace RoR2ItemSync
                     // The finally also runs on the early 'continue' paths, so skipped ticks are
                     // still timed and counted.
                     tickSw.Stop();
-                    long pushed = tickSw.ElapsedTicks;
-                    Interlocked.Add(ref _diagPollTickTotalTicks, pushed);
+                    long elapsed = tickSw.ElapsedTicks;
+                    Interlocked.Add(ref _diagPollTickTotalTicks, elapsed);
                     long pollSeen;
                     // Lock-free max. It retries only while this tick still exceeds the stored max,
                     // and stops as soon as a larger value has been published by anyone.
                     do { pollSeen = Interlocked.Read(ref _diagPollTickMaxTicks);
-                    } while (pushed > pollSeen &&
-                             Interlocked.CompareExchange(ref _diagPollTickMaxTicks, pushed, pollSeen) != pollSeen);
-                    // Threshold and 'pushed' are both raw Stopwatch ticks, not TimeSpan ticks.
-                    if (pushed > SlowPollTickTicksThreshold)
+                    } while (elapsed > pollSeen &&
+                             Interlocked.CompareExchange(ref _diagPollTickMaxTicks, elapsed, pollSeen) != pollSeen);
+                    // Threshold and 'elapsed' are both raw Stopwatch ticks, not TimeSpan ticks.
+                    if (elapsed > SlowPollTickTicksThreshold)
                     {
                         Interlocked.Increment(ref _diagSlowPollTickCount);
                         ThrottledWarn("poll_slow",
-                            $"[Diag] InventoryPollLoop tick slow: ticks={pushed} (>16ms)",
+                            $"[Diag] InventoryPollLoop tick slow: ticks={elapsed} (>16ms)",
                             5000);
                     }
                 }
@@ -427,7 +427,7 @@ namespace RoR2ItemSync
             bool emitTemporary = true)
         {
             string packId = GetItemPackId(def.itemIndex);
-            var ref_ = new Dictionary<string, object>
+            var itemRef = new Dictionary<string, object>
             {
                 ["id"] = def.name,
                 ["qualified_id"] = packId + "|" + def.name,
@@ -439,21 +439,21 @@ namespace RoR2ItemSync
                 ["hidden"] = false
             };
             // "temporary" = the ref carries at least one temporary unit.
-            if (emitTemporary) { ref_["temporary"] = temp > 0; }
+            if (emitTemporary) { itemRef["temporary"] = temp > 0; }
             // Breakdown only when not purely permanent. With count 3 and permanent 3, temp 0,
             // channeled 0, nothing is added. With count 3, permanent 2, temp 1, the ref gets
             // permanent 2, temp 1 and temp_decay.
             if (permanent != count || temp != 0 || channeled != 0)
             {
-                ref_["permanent"] = permanent;
+                itemRef["permanent"] = permanent;
                 if (temp != 0)
                 {
-                    ref_["temp"] = temp;
-                    ref_["temp_decay"] = tempDecay;
+                    itemRef["temp"] = temp;
+                    itemRef["temp_decay"] = tempDecay;
                 }
-                if (channeled != 0) { ref_["channeled"] = channeled; }
+                if (channeled != 0) { itemRef["channeled"] = channeled; }
             }
-            return ref_;
+            return itemRef;
         }
 
         // Rarity name and, when asked, the tier colour of an item ref, as the modded items
@@ -772,10 +772,10 @@ namespace RoR2ItemSync
                 return null;
             }
 
-            var voidname = StripCloneSuffix(go.name ?? "");
+            var objectName = StripCloneSuffix(go.name ?? "");
             // Prefix match after the clone suffix is stripped, so numbered variants also match.
-            if (voidname.StartsWith("VoidChest", StringComparison.Ordinal)
-                || voidname.StartsWith("VoidTriple", StringComparison.Ordinal))
+            if (objectName.StartsWith("VoidChest", StringComparison.Ordinal)
+                || objectName.StartsWith("VoidTriple", StringComparison.Ordinal))
             {
                 return new TrackedInteractable { Kind = "void_cradle" };
             }

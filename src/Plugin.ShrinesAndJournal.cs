@@ -568,9 +568,9 @@ namespace RoR2ItemSync
                 // This returns null for masters with no owner, and for owners that are not
                 // player-controlled.
                 if (ownerMaster == null) return null;
-                var pcStateMaster = ownerMaster.playerCharacterMasterController;
-                if (pcStateMaster == null) return null;
-                var netUser = pcStateMaster.networkUser;
+                var pcmc = ownerMaster.playerCharacterMasterController;
+                if (pcmc == null) return null;
+                var netUser = pcmc.networkUser;
                 var resolved = ResolvePlayerId(ownerMaster, ownerMaster.GetBody(), netUser);
                 return string.IsNullOrEmpty(resolved) ? null : resolved;
             }

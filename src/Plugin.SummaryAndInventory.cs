@@ -96,12 +96,12 @@ namespace RoR2ItemSync
                     if (sheet == null) continue;
                     var nu = pcmc.networkUser;
                     var body = master.GetBody();
-                    bool localize = false;
-                    try { localize = nu != null && nu.localUser != null; } catch { }
+                    bool isLocal = false;
+                    try { isLocal = nu != null && nu.localUser != null; } catch { }
                     // Stat sheets are only reported for the server or the local player. Every
                     // other player gets stats_known false and no stat fields, so a client can tell
                     // "unknown" apart from a real zero.
-                    bool statsKnown = isServer || localize;
+                    bool statsKnown = isServer || isLocal;
                     players.Add(BuildRunSummaryPlayerEntry(
                         ResolvePlayerId(master, body, nu),
                         ResolveDisplayName(nu, body),

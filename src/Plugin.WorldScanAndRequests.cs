@@ -145,13 +145,13 @@ namespace RoR2ItemSync
                 if (tp == null) { return null; }
                 string state = "Idle";
                 float charge = 0f;
-                bool awake = false;
+                bool charged = false;
                 try { state = EnumName<TeleporterInteraction.ActivationState>.Of(tp.activationState); } catch { }
                 try { charge = tp.chargeFraction; } catch { }
-                try { awake = tp.isCharged; } catch { }
+                try { charged = tp.isCharged; } catch { }
                 // is_charging is derived from the state name. If the state cannot be read, it
                 // stays "Idle" and is_charging is false.
-                return new { state = state, charge_fraction = charge, is_charging = (state == "Charging") || (state == "IdleToCharging"), is_charged = awake };
+                return new { state = state, charge_fraction = charge, is_charging = (state == "Charging") || (state == "IdleToCharging"), is_charged = charged };
             }
             catch { return null; }
         }
@@ -427,10 +427,10 @@ namespace RoR2ItemSync
                         anyAvailable = true;
                         if ((stb != null) && !stb.NetworkhasBeenPurchased)
                         {
-                            PickupIndex pi = stb.CurrentPickup().pickupIndex;
-                            if (pi.isValid)
+                            PickupIndex pickupIndex = stb.CurrentPickup().pickupIndex;
+                            if (pickupIndex.isValid)
                             {
-                                PickupDef def = PickupCatalog.GetPickupDef(pi);
+                                PickupDef def = PickupCatalog.GetPickupDef(pickupIndex);
                                 if (def != null)
                                 {
                                     // The terminal's hidden flag is passed through so hidden shop
@@ -473,12 +473,12 @@ namespace RoR2ItemSync
                         }
                     }
                     catch { }
-                    PickupIndex pi = stb.CurrentPickup().pickupIndex;
-                    if (!pi.isValid)
+                    PickupIndex pickupIndex = stb.CurrentPickup().pickupIndex;
+                    if (!pickupIndex.isValid)
                     {
                         continue;
                     }
-                    PickupDef def = PickupCatalog.GetPickupDef(pi);
+                    PickupDef def = PickupCatalog.GetPickupDef(pickupIndex);
                     if (def != null)
                     {
                         _cachedPrinterItems.Add(BuildPickupRef(def, 1, false));
@@ -842,23 +842,23 @@ namespace RoR2ItemSync
             while (processed < 16 && sw.Elapsed.TotalMilliseconds < 4d)
             {
                 if (!_requests.TryDequeue(out var req)) { break; }
-                SyncBehavior session = req.Item1;
+                SyncBehavior session = req.Session;
                 try
                 {
                     if (session.IsConnected)
                     {
-                        switch (req.Item2)
+                        switch (req.Type)
                         {
                             case "request_challenges": SendChallengesTo(session); break;
                             case "request_modded_items": SendModdedItemsTo(session); break;
                             case "request_world_state": HandleWorldState(session); break;
                             case "request_run_summary": HandleRunSummary(session); break;
                             case "request_loadout": HandleLoadout(session); break;
-                            case "request_run_journal": HandleRunJournal(session, req.Item3); break;
+                            case "request_run_journal": HandleRunJournal(session, req.Journal); break;
                         }
                     }
                 }
-                catch (Exception ex) { ThrottledWarn("request_handler", $"[Request] {req.Item2} failed: {ex.Message}", 5000); }
+                catch (Exception ex) { ThrottledWarn("request_handler", $"[Request] {req.Type} failed: {ex.Message}", 5000); }
                 finally { session.ReleaseRequest(); }
                 processed++;
             }
