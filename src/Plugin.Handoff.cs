@@ -822,7 +822,7 @@ namespace RoR2ItemSync
             }
         }
 
-        private sealed partial class TrackedInteractable
+        private sealed class TrackedInteractable
         {
             public string Kind;
             public string ShrineKind;

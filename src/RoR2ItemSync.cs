@@ -17,10 +17,6 @@ namespace RoR2ItemSync;
 
 public partial class Plugin : BaseUnityPlugin
 {
-    private sealed partial class TrackedInteractable
-    {
-    }
-
     private sealed class PickupAttempt
     {
         public CharacterMaster Master;
