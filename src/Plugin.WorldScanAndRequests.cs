@@ -543,12 +543,12 @@ namespace RoR2ItemSync
                     if (kind == "drone")
                     {
                         if (!available) { continue; }
-                        string dn = ResolveSummonName(pi, out string bodyPrefab);
-                        if (string.IsNullOrEmpty(dn))
+                        string droneName = ResolveSummonName(pi, out string bodyName);
+                        if (string.IsNullOrEmpty(droneName))
                         {
-                            try { dn = Language.GetString(pi.displayNameToken ?? ""); } catch { dn = ""; }
+                            try { droneName = Language.GetString(pi.displayNameToken ?? ""); } catch { droneName = ""; }
                         }
-                        _cachedDrones.Add(new { body_name = bodyPrefab ?? "", name = dn ?? "", cost = cost });
+                        _cachedDrones.Add(new { body_name = bodyName ?? "", name = droneName ?? "", cost = cost });
                     }
                     else if (kind == "shrine")
                     {
@@ -662,7 +662,7 @@ namespace RoR2ItemSync
                     {
                         minionName = bodyName;
                     }
-                    float hp = 0f, max = 0f, sh = 0f, barrier = 0f;
+                    float hp = 0f, max = 0f, shield = 0f, barrier = 0f;
                     bool alive = false;
                     try
                     {
@@ -670,7 +670,7 @@ namespace RoR2ItemSync
                         if (hc != null)
                         {
                             hp = hc.health;
-                            sh = hc.shield;
+                            shield = hc.shield;
                             barrier = hc.barrier;
                             alive = hc.alive;
                         }
@@ -681,7 +681,7 @@ namespace RoR2ItemSync
                     {
                         ["health"] = hp,
                         ["max_health"] = max,
-                        ["shield"] = sh,
+                        ["shield"] = shield,
                         ["barrier"] = barrier,
                         ["is_alive"] = alive
                     };
